@@ -29,3 +29,13 @@ public class LogBatchResponse
     public int Accepted { get; set; }
     public int Duplicates { get; set; }
 }
+
+public class LogsUploadedEventArgs : EventArgs
+{
+    public LogsUploadedEventArgs(int count)
+    {
+        Count = count;
+    }
+
+    public int Count { get; }
+}

@@ -41,3 +41,49 @@ public class ExamInfo
     public int TotalExamsToday { get; set; }
     public List<ExamSlot> Exams { get; set; } = new();
 }
+
+/// <summary>
+/// One bell of the day, in the flat list that the dashboard shows and the scheduler rings.
+/// </summary>
+public class ScheduleEvent
+{
+    public string Id { get; set; } = string.Empty;
+    public string Name { get; set; } = string.Empty;
+    /// <summary>
+    /// Local wall-clock time in the day's timezone, "HH:mm".
+    /// </summary>
+    public string Time { get; set; } = string.Empty;
+    [JsonConverter(typeof(JsonStringEnumConverter))]
+    public BellType Type { get; set; }
+    public BellEvent? Bell { get; set; }
+}
+
+public class Block
+{
+    public string Id { get; set; } = string.Empty;
+    public string Name { get; set; } = string.Empty;
+    public string SubjectType { get; set; } = string.Empty;
+    public string StartTime { get; set; } = string.Empty;
+    public string EndTime { get; set; } = string.Empty;
+}
+
+public class ExamSlot
+{
+    public string Id { get; set; } = string.Empty;
+    public string Name { get; set; } = string.Empty;
+    public string StartTime { get; set; } = string.Empty;
+    public string EndTime { get; set; } = string.Empty;
+}
+
+public class ScheduleUpdatedEventArgs : EventArgs
+{
+    public ScheduleUpdatedEventArgs(IReadOnlyList<string> dates)
+    {
+        Dates = dates;
+    }
+
+    /// <summary>
+    /// The "yyyy-MM-dd" dates whose cached day changed.
+    /// </summary>
+    public IReadOnlyList<string> Dates { get; }
+}

@@ -61,9 +61,9 @@ public class ApiService : IApiService
             DevicePlatform = "WINDOWS",
         };
 
-        // Server errors are not retried here, so a bad or failed login surfaces at once instead of
-        // repeating the credentials.
-        var response = await _client.PostJsonAsync<CredentialLoginResponse>("sync/login", request, cancellationToken, retryOnServerError: false)
+        // No silent token refresh on a 401 here: a rejected login is a wrong credential, and
+        // surfaces at once as such.
+        var response = await _client.PostJsonAsync<CredentialLoginResponse>("sync/login", request, cancellationToken, allowAuthRetry: false)
             ?? throw new ApiException(new InvalidOperationException("Empty login response from server."));
 
         var device = response.Device;
@@ -154,8 +154,8 @@ public class ApiService : IApiService
     public async Task<LogBatchResponse> UploadLogsAsync(IReadOnlyList<LogEntry> logs, CancellationToken cancellationToken = default)
     {
         var request = new LogBatchRequest { Logs = logs.ToList() };
-        // Unlike login and refresh, a log batch may be retried on server errors.
-        var response = await _client.PostJsonAsync<LogBatchResponse>("sync/logs", request, cancellationToken, retryOnServerError: true);
+        // Unlike login and refresh, a 401 on a log batch may be healed by a silent token refresh.
+        var response = await _client.PostJsonAsync<LogBatchResponse>("sync/logs", request, cancellationToken, allowAuthRetry: true);
         return response ?? new LogBatchResponse();
     }
 
@@ -233,7 +233,7 @@ public class ApiService : IApiService
         var request = new RefreshRequest { RefreshToken = session.RefreshToken };
         // Same endpoint response shape as login; the device details are carried over from the
         // stored session, not the response.
-        var response = await _client.PostJsonAsync<CredentialLoginResponse>("sync/refresh", request, cancellationToken, retryOnServerError: false)
+        var response = await _client.PostJsonAsync<CredentialLoginResponse>("sync/refresh", request, cancellationToken, allowAuthRetry: false)
             ?? throw new ApiException(new InvalidOperationException("Empty refresh response from server."));
 
         await SaveAndApplyAsync(response.AccessToken, response.RefreshToken, response.AccessExpiresIn,

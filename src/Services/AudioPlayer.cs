@@ -1,6 +1,7 @@
 using NAudio.Wave;
 using Serilog;
 using SchoolBell.Windows.Models;
+using PlaybackState = SchoolBell.Windows.Models.PlaybackState;
 
 namespace SchoolBell.Windows.Services;
 

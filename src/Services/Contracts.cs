@@ -103,6 +103,14 @@ public interface IBellScheduler
     Task RunTickAsync(CancellationToken cancellationToken = default);
 }
 
+/// <summary>
+/// Records a bell or command outcome: written to the app log and queued for upload.
+/// </summary>
+public interface ILoggerService
+{
+    Task LogAsync(LogEntry entry, CancellationToken cancellationToken = default);
+}
+
 public interface IAudioPlayer
 {
     bool IsPlaying { get; }

@@ -208,11 +208,11 @@ public partial class MainShellViewModel : ObservableObject
             var signalUtc = MaxUtc(lastSyncUtc, heartbeatUtc);
 
             var state = ConnectionEvaluator.Compute(
-                isLoggedIn: IsLoggedIn,
-                isOnline: online,
+                loggedIn: IsLoggedIn,
+                online: online,
                 lastSyncUtc: signalUtc,
                 sessionOpenedUtc: _sessionOpenedUtc,
-                heartbeatTimeout: TimeSpan.FromMinutes(5),
+                staleWindow: TimeSpan.FromMinutes(5),
                 nowUtc: DateTime.UtcNow);
 
             var status = FormatStatus(IsLoggedIn, state, signalUtc);

@@ -123,6 +123,8 @@ public partial class SettingsViewModel : ObservableObject
             DeviceName = _api.DeviceName;
             SchoolCode = _api.SchoolCode;
             Devices = SafeEnumerateDevices();
+            // Devices is a plain property read by the bindings before this point.
+            OnPropertyChanged(nameof(Devices));
 
             OutputDeviceId = s.OutputDeviceId;
             MasterVolume = s.MasterVolume;
