@@ -132,7 +132,7 @@ public partial class App : Application
         Microsoft.Extensions.Hosting.Host
             .CreateDefaultBuilder()
             .UseSerilog()
-            .ConfigureServices((_, services) =>
+            .ConfigureServices((context, services) =>
             {
                 services.AddSingleton<ILogger>(_ => Log.Logger);
 
@@ -142,7 +142,8 @@ public partial class App : Application
 
                 services.AddHttpClient("bell", client =>
                 {
-                    client.BaseAddress = new Uri("https://api.peldelix.example/api/v1", UriKind.Absolute);
+                    // The ApiBaseUrl setting (an environment variable, say) points the app at another server.
+                    client.BaseAddress = new Uri(context.Configuration["ApiBaseUrl"] ?? "https://api.peldelix.example/api/v1", UriKind.Absolute);
                     // Any single API call is abandoned after 30 seconds.
                     client.Timeout = TimeSpan.FromSeconds(30);
                 });
