@@ -77,12 +77,17 @@ internal sealed class FakeTimer : ITimerProvider
 
     public List<int> Delays { get; } = new();
 
+    /// <summary>
+    /// Real milliseconds each delay takes, so that a service loop can run without spinning.
+    /// </summary>
+    public int PauseMs { get; init; }
+
     public Task DelayAsync(int millisecondsDelay, CancellationToken cancellationToken = default)
     {
         cancellationToken.ThrowIfCancellationRequested();
         Delays.Add(millisecondsDelay);
         UtcNow = UtcNow.AddMilliseconds(millisecondsDelay);
-        return Task.CompletedTask;
+        return PauseMs > 0 ? Task.Delay(PauseMs, cancellationToken) : Task.CompletedTask;
     }
 }
 
