@@ -111,13 +111,13 @@ public class ApiService : IApiService
             _logger.Information("[auth] Silently refreshed expired session for {DeviceName}", DeviceName);
             return true;
         }
-        catch (ApiException ex)
+        catch (ApiException ex) when (ex.IsUnauthorized)
         {
             _logger.Warning("Refresh rejected ({Code}); clearing session", ex.Code);
             await ClearLocalSessionAsync(cancellationToken);
             return false;
         }
-        catch (Exception ex) // server unreachable → offline mode with the last known values
+        catch (Exception ex) // server unreachable or failing → offline mode with the last known values
         {
             _logger.Warning(ex, "Cannot reach server to refresh; continuing in offline mode");
             ApplySession(session);

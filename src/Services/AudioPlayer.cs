@@ -48,6 +48,7 @@ public sealed class AudioPlayer : IAudioPlayer, IDisposable
         // Stop() call cannot be blocked by an in-flight playback.
         await _gate.WaitAsync(cancellationToken);
         CancellationToken ct;
+        CancellationTokenSource playbackCts;
         try
         {
             // Cancelling the previous token makes any earlier playback throw
@@ -56,7 +57,7 @@ public sealed class AudioPlayer : IAudioPlayer, IDisposable
             _currentCts?.Dispose();
             // Linked to the caller's token so either the caller or StopAsync can cancel this
             // playback.
-            _currentCts = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken);
+            _currentCts = playbackCts = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken);
             ct = _currentCts.Token;
         }
         finally
@@ -112,7 +113,9 @@ public sealed class AudioPlayer : IAudioPlayer, IDisposable
         catch (OperationCanceledException)
         {
             _logger.Information("Playback cancelled for {File}", Path.GetFileName(filePath));
-            SetState(PlaybackState.Idle, filePath);
+            // A newer call that took over has already raised its own state.
+            if (ReferenceEquals(playbackCts, _currentCts))
+                SetState(PlaybackState.Idle, filePath);
             throw;
         }
         catch (Exception ex)

@@ -118,8 +118,9 @@ public partial class DashboardViewModel : ObservableObject
 
                 // Clears the flag in the same step it is read, so an update raised while the
                 // reload runs sets it again and is picked up on the following tick rather than
-                // lost.
-                if (Interlocked.Exchange(ref _reloadRequested, 0) == 1)
+                // lost. A new local date (past midnight) reloads as well.
+                if (Interlocked.Exchange(ref _reloadRequested, 0) == 1
+                    || TimeZoneHelper.ToLocal(_timer.UtcNow, _timezone).ToString("yyyy-MM-dd", CultureInfo.InvariantCulture) != _dateKey)
                 {
                     await ReloadScheduleAsync(ct);
                 }

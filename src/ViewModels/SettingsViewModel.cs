@@ -442,6 +442,12 @@ public partial class SettingsViewModel : ObservableObject
         {
             _logger.Error(ex, "Failed to change auto-start setting");
         }
+
+        // A change that failed (the service logs and swallows its own errors) must not stay
+        // checked, so the box shows the registration as it really is.
+        _isLoading = true;
+        AutoStartEnabled = _autoStart.IsEnabled();
+        _isLoading = false;
     }
 
     partial void OnStartMinimizedChanged(bool value)

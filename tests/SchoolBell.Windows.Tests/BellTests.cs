@@ -90,11 +90,14 @@ public class BellTests
 
         var holding = new RecordingOutputFactory { HoldUntilCancelled = true };
         var held = new AudioPlayer(TestSupport.Logger, timer, holding);
+        var earlier = held.PlayToneAsync(TestSupport.WriteWav(), 1, 0, 80);
+        // A newer tone takes over; the cancelled one must not report Idle over it.
         var playback = held.PlayToneAsync(TestSupport.WriteWav(), 1, 0, 80);
+        await Assert.ThrowsAnyAsync<OperationCanceledException>(() => earlier);
         Assert.True(held.IsPlaying);
         await held.StopAsync();
         await Assert.ThrowsAnyAsync<OperationCanceledException>(() => playback);
-        Assert.Equal(1, holding.Stops);
+        Assert.Equal(2, holding.Stops);
         Assert.False(held.IsPlaying);
 
         states.Clear();

@@ -36,9 +36,12 @@ public class SettingsTests
         var api = await TestSupport.CreateSignedInApiAsync(new FakeBellServer((_, _) => FakeBellServer.Status(HttpStatusCode.NotFound)));
         var player = new AudioPlayer(TestSupport.Logger, new RealTimerProvider(), new RecordingOutputFactory());
         var page = CreateViewModel(cache, settings, player, api);
+        var changed = new List<string?>();
+        page.PropertyChanged += (_, e) => changed.Add(e.PropertyName);
         await page.InitializeAsync();
         Assert.Equal("Hall PC", page.DeviceName);
         Assert.Equal(string.Empty, Assert.Single(page.Devices).Id);
+        Assert.Contains(nameof(page.Devices), changed);
 
         page.MasterVolume = 35;
         await WaitForSavedAsync(settings, s => s.MasterVolume == 35);

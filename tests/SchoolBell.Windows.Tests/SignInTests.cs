@@ -74,10 +74,18 @@ public class SignInTests
         Assert.True(await tokens.HasValidSessionAsync());
     }
 
-    [Fact]
-    public async Task An_unreachable_server_resumes_the_expired_session_offline()
+    [Theory]
+    [InlineData(false)]
+    [InlineData(true)]
+    public async Task An_unreachable_or_failing_server_resumes_the_expired_session_offline(bool serverError)
     {
-        var server = new FakeBellServer((_, _) => throw new HttpRequestException("no route"));
+        var server = new FakeBellServer((_, _) =>
+        {
+            if (!serverError) throw new HttpRequestException("no route");
+            var busy = FakeBellServer.Status(HttpStatusCode.ServiceUnavailable);
+            busy.Headers.RetryAfter = new System.Net.Http.Headers.RetryConditionHeaderValue(TimeSpan.Zero);
+            return busy;
+        });
         var (api, _, tokens) = TestSupport.CreateApi(server);
         await tokens.SaveAsync(new StoredSession { DeviceToken = "t1", RefreshToken = "r1", ExpiresAtUtc = DateTime.UtcNow.AddMinutes(-1), DeviceName = "Hall PC" });
 
@@ -85,6 +93,7 @@ public class SignInTests
 
         Assert.True(api.IsInOfflineMode);
         Assert.Equal("Hall PC", api.DeviceName);
+        Assert.Equal("r1", (await tokens.LoadAsync())!.RefreshToken);
     }
 
     [Fact]

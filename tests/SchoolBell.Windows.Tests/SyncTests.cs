@@ -88,7 +88,7 @@ public class SyncTests
     public async Task The_dashboard_refresh_syncs_and_shows_todays_bells_in_order_with_the_next_one()
     {
         var cache = TestSupport.CreateCache();
-        var timer = new FakeTimer(Now);
+        var timer = new FakeTimer(Now) { PauseMs = 5 };
         var sync = new SyncService(await TestSupport.CreateSignedInApiAsync(CreateServer()), cache, new ConnectivityService(), new SettingsService(cache), timer, TestSupport.Logger);
         var output = new RecordingOutputFactory();
         var dashboard = new DashboardViewModel(cache, new AudioPlayer(TestSupport.Logger, timer, output), sync, timer, TestSupport.Logger);
@@ -105,5 +105,13 @@ public class SyncTests
         await cache.SaveToneMetadataAsync(new Tone { Id = "0-manual" }, TestSupport.WriteWav());
         await dashboard.ManualBellCommand.ExecuteAsync(null);
         Assert.Equal(1, output.Plays);
+
+        // Left running past midnight, the dashboard moves on to the new day's bells by itself.
+        timer.UtcNow = new DateTime(2026, 12, 14, 18, 29, 58, DateTimeKind.Utc);
+        dashboard.Start();
+        for (var i = 0; i < 200 && dashboard.NextBellName != "Assembly starts"; i++) await Task.Delay(10);
+        await dashboard.StopAsync();
+        Assert.Equal("Assembly starts", dashboard.NextBellName);
+        Assert.StartsWith("Tuesday", dashboard.CurrentDateText);
     }
 }
