@@ -28,7 +28,7 @@ public static class Constants
     /// </summary>
     public const int MaxRetries = 3;
 
-    // Core scheduling/audio constants (D9)
+    // Core scheduling/audio constants.
     public const string DefaultTimeZone = "Asia/Kolkata";
     public const int BellTickIntervalMs = 1000;
     /// <summary>
@@ -43,11 +43,11 @@ public static class Constants
     /// </summary>
     public const string DefaultOutputDeviceId = ""; // empty = default output device
 
-    // Logging (D10)
+    // Logging.
     public const string DefaultLogLevel = "Information"; // allowed: Debug | Information | Warning | Error
     public const int DefaultLogRetentionDays = 30;
 
-    // Velopack auto-update (D11).
+    // Velopack auto-update.
     public const string VelopackAppId = "com.peldelix.schoolbell";
     public const string CompanyName = "Peldelix";
     public const string ProductName = "Peldelix - Smart School Bell";
@@ -57,7 +57,7 @@ public static class Constants
     public const string VelopackFeedUrl =
         "https://github.com/example-org/bell-app/releases/assetPath/";
 
-    // MainWindow default size (D12).
+    // MainWindow default size.
     public const double DefaultWindowWidth = 880;
     public const double DefaultWindowHeight = 520;
 
@@ -76,7 +76,7 @@ public static class Constants
     /// </summary>
     public const string AutoStartRunKeyPath = @"Software\Microsoft\Windows\CurrentVersion\Run";
 
-    /// <summary>D13 online/offline indicator.</summary>
+    /// <summary>Online/offline indicator.</summary>
     public const int OnlineHeartbeatStaleMinutes = 5;
 
     // app_settings keys (DB key/value, alongside the schedule_version_{date} keys below).

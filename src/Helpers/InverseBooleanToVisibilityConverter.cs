@@ -5,7 +5,7 @@ using System.Windows.Data;
 
 namespace SchoolBell.Windows.Helpers;
 
-/// <summary>Inverse of <see cref="System.Windows.Controls.BooleanToVisibilityConverter"/> (D8).</summary>
+/// <summary>Inverse of <see cref="System.Windows.Controls.BooleanToVisibilityConverter"/>.</summary>
 public sealed class InverseBooleanToVisibilityConverter : IValueConverter
 {
     /// <summary>

@@ -5,7 +5,7 @@ using System.Windows.Data;
 
 namespace SchoolBell.Windows.Helpers;
 
-/// <summary>Visible when the bound string has non-whitespace text; collapsed otherwise (D8 inline error row).</summary>
+/// <summary>Visible when the bound string has non-whitespace text; collapsed otherwise (the inline error row).</summary>
 public sealed class StringToVisibilityConverter : IValueConverter
 {
     /// <summary>
