@@ -72,7 +72,7 @@ public partial class App : Application
         AppDomain.CurrentDomain.UnhandledException += OnDomainUnhandledException;
         TaskScheduler.UnobservedTaskException += OnUnobservedTaskException;
 
-        Log.Information("SchoolBell.Windows v{Version} starting", "1.0.0");
+        Log.Information("SchoolBell.Windows v{Version} starting", Constants.AppVersion);
 
         try
         {
@@ -93,7 +93,7 @@ public partial class App : Application
             Log.Information("[startup] Host started — background services running (UI tid={Tid})", Environment.CurrentManagedThreadId);
 
             // The argument match ignores case, so --Minimized also starts hidden.
-            var launchMinimized = e.Args.Any(a => string.Equals(a, "--minimized", StringComparison.OrdinalIgnoreCase));
+            var launchMinimized = e.Args.Any(a => string.Equals(a, Constants.MinimizedArg, StringComparison.OrdinalIgnoreCase));
 
             var window = _host.Services.GetRequiredService<MainWindow>();
             MainWindow = window;
@@ -145,7 +145,7 @@ public partial class App : Application
                     // The ApiBaseUrl setting (an environment variable, say) points the app at another server.
                     client.BaseAddress = new Uri(context.Configuration["ApiBaseUrl"] ?? "https://api.peldelix.example/api/v1", UriKind.Absolute);
                     // Any single API call is abandoned after 30 seconds.
-                    client.Timeout = TimeSpan.FromSeconds(30);
+                    client.Timeout = TimeSpan.FromSeconds(Constants.HttpTimeoutSeconds);
                 });
 
                 services.AddSingleton(sp => new ApiClient(
@@ -281,10 +281,10 @@ public partial class App : Application
             var autoStart = _host.Services.GetRequiredService<IAutoStartService>();
             // Only a null value counts as first run; any stored value, even one written after the
             // user disables auto-start, stops Enable from running again.
-            if (await cache.GetSettingAsync("auto_start_initialized") is null)
+            if (await cache.GetSettingAsync(Constants.AutoStartInitializedKey) is null)
             {
                 autoStart.Enable();
-                await cache.SetSettingAsync("auto_start_initialized", "1");
+                await cache.SetSettingAsync(Constants.AutoStartInitializedKey, "1");
             }
         }
         catch (Exception ex)

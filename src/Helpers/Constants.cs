@@ -52,7 +52,7 @@ public static class Constants
     public const string CompanyName = "Peldelix";
     public const string ProductName = "Peldelix - Smart School Bell";
     /// <summary>
-    /// Same string as UpdateService.RepositoryUrl; the two must change together.
+    /// UpdateService.RepositoryUrl reads this feed.
     /// </summary>
     public const string VelopackFeedUrl =
         "https://github.com/example-org/bell-app/releases/assetPath/";

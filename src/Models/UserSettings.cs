@@ -1,16 +1,18 @@
+using SchoolBell.Windows.Helpers;
+
 namespace SchoolBell.Windows.Models;
 
 public class UserSettings
 {
-    public string OutputDeviceId { get; set; } = "";
-    public int MasterVolume { get; set; } = 80;
-    public int SyncIntervalMinutes { get; set; } = 5;
+    public string OutputDeviceId { get; set; } = Constants.DefaultOutputDeviceId;
+    public int MasterVolume { get; set; } = Constants.DefaultBellVolume;
+    public int SyncIntervalMinutes { get; set; } = Constants.SyncIntervalMinutes;
     public bool AutoSyncOnStartup { get; set; } = true;
     public bool MinimizeToTray { get; set; } = true;
     public bool ShowTrayBalloon { get; set; } = true;
     public bool StartMinimized { get; set; } = false;
-    public string LogLevel { get; set; } = "Information";
-    public int LogRetentionDays { get; set; } = 30;
+    public string LogLevel { get; set; } = Constants.DefaultLogLevel;
+    public int LogRetentionDays { get; set; } = Constants.DefaultLogRetentionDays;
 
     public static UserSettings Defaults() => new();
 
@@ -22,7 +24,7 @@ public class UserSettings
         SyncIntervalMinutes = Math.Clamp(SyncIntervalMinutes, 1, 240);
         LogRetentionDays = Math.Clamp(LogRetentionDays, 1, 365);
         // A blank level falls back to the default; other unknown text is left as it is.
-        if (string.IsNullOrWhiteSpace(LogLevel)) LogLevel = "Information";
+        if (string.IsNullOrWhiteSpace(LogLevel)) LogLevel = Constants.DefaultLogLevel;
     }
 }
 

@@ -1,4 +1,5 @@
 using Microsoft.Win32;
+using SchoolBell.Windows.Helpers;
 using Serilog;
 
 namespace SchoolBell.Windows.Services;
@@ -21,8 +22,8 @@ public class AutoStartService : IAutoStartService
     public AutoStartService(ILogger logger, string? runKeyPath = null, string? valueName = null)
     {
         _logger = logger;
-        _runKeyPath = runKeyPath ?? @"Software\Microsoft\Windows\CurrentVersion\Run";
-        _valueName = valueName ?? "SchoolBell";
+        _runKeyPath = runKeyPath ?? Constants.AutoStartRunKeyPath;
+        _valueName = valueName ?? Constants.AutoStartRunKeyName;
     }
 
     public bool IsEnabled()
@@ -94,5 +95,5 @@ public class AutoStartService : IAutoStartService
     /// Builds the Run-key command line: the quoted executable path followed by
     /// the background switch so a login launch starts minimized to tray.
     /// </summary>
-    internal static string BuildRunCommand(string exePath) => $"\"{exePath}\" --minimized";
+    internal static string BuildRunCommand(string exePath) => $"\"{exePath}\" {Constants.MinimizedArg}";
 }

@@ -1,4 +1,5 @@
 using System.Globalization;
+using SchoolBell.Windows.Helpers;
 
 namespace SchoolBell.Windows.Services;
 
@@ -29,7 +30,7 @@ public static class TimeZoneHelper
         }
         // An empty or unknown zone id falls back to this fixed zone, then to UTC if that is
         // missing too.
-        try { return TimeZoneInfo.FindSystemTimeZoneById("Asia/Kolkata"); }
+        try { return TimeZoneInfo.FindSystemTimeZoneById(Constants.DefaultTimeZone); }
         catch { return TimeZoneInfo.Utc; }
     }
 

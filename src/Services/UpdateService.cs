@@ -1,3 +1,4 @@
+using SchoolBell.Windows.Helpers;
 using Serilog;
 using Velopack;
 
@@ -15,7 +16,7 @@ public sealed class UpdateService : IUpdateService
     /// Only a feed base URL; every UpdateManager in this class is built from it, so check, download
     /// and apply all read the same feed.
     /// </summary>
-    private const string RepositoryUrl = "https://github.com/example-org/bell-app/releases/assetPath/";
+    private const string RepositoryUrl = Constants.VelopackFeedUrl;
 
     private readonly ILogger _logger;
     /// <summary>

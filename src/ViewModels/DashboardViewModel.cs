@@ -3,6 +3,7 @@ using System.Diagnostics.CodeAnalysis;
 using System.Globalization;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
+using SchoolBell.Windows.Helpers;
 using SchoolBell.Windows.Models;
 using SchoolBell.Windows.Services;
 using Serilog;
@@ -22,7 +23,7 @@ public partial class DashboardViewModel : ObservableObject
     private readonly ILogger _logger;
 
     private CancellationTokenSource _cts;
-    private string _timezone = "Asia/Kolkata";
+    private string _timezone = Constants.DefaultTimeZone;
     private string _dateKey = string.Empty;
 
     /// <summary>Set when <see cref="ISyncService.ScheduleUpdated"/> fires so the tick loop knows to reload the
@@ -147,7 +148,7 @@ public partial class DashboardViewModel : ObservableObject
         // Falls back to the default zone when the cached day has none, so the clock always has a
         // zone to convert with. The date key above was computed with the previous zone, so a
         // different zone only takes effect on the next reload.
-        _timezone = string.IsNullOrWhiteSpace(today?.Timezone) ? "Asia/Kolkata" : today.Timezone;
+        _timezone = string.IsNullOrWhiteSpace(today?.Timezone) ? Constants.DefaultTimeZone : today.Timezone;
         _dateKey = todayDate;
 
         // Recomputed after the zone is settled so block states and the countdown use the day's own
@@ -291,7 +292,7 @@ public partial class DashboardViewModel : ObservableObject
                 return;
             }
 
-            await _audio.PlayToneAsync(tone.FilePath, 1, 0d, 80, default);
+            await _audio.PlayToneAsync(tone.FilePath, 1, 0d, Constants.DefaultBellVolume, default);
         }
         catch (Exception ex)
         {

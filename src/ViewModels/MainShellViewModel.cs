@@ -48,7 +48,7 @@ public partial class MainShellViewModel : ObservableObject
     [ObservableProperty]
     private bool showLogout;
 
-    public string Version => "1.0.0";
+    public string Version => Constants.AppVersion;
 
     public MainShellViewModel(
         LoginViewModel login,
@@ -195,8 +195,8 @@ public partial class MainShellViewModel : ObservableObject
         try
         {
             var online = _connectivity.IsOnline;
-            var lastSyncRaw = await _cache.GetSettingAsync("last_full_sync_utc", CancellationToken.None);
-            var lastBeatRaw = await _cache.GetSettingAsync("last_heartbeat_utc", CancellationToken.None);
+            var lastSyncRaw = await _cache.GetSettingAsync(Constants.LastFullSyncUtcKey, CancellationToken.None);
+            var lastBeatRaw = await _cache.GetSettingAsync(Constants.LastHeartbeatUtcKey, CancellationToken.None);
             var pending = await _cache.GetPendingLogCountAsync(CancellationToken.None);
 
             // Missing or unparseable settings become null here rather than throwing, so a fresh
@@ -212,7 +212,7 @@ public partial class MainShellViewModel : ObservableObject
                 online: online,
                 lastSyncUtc: signalUtc,
                 sessionOpenedUtc: _sessionOpenedUtc,
-                staleWindow: TimeSpan.FromMinutes(5),
+                staleWindow: TimeSpan.FromMinutes(Constants.OnlineHeartbeatStaleMinutes),
                 nowUtc: DateTime.UtcNow);
 
             var status = FormatStatus(IsLoggedIn, state, signalUtc);

@@ -49,9 +49,9 @@ public partial class SettingsViewModel : ObservableObject
         _logger = logger;
     }
 
-    public string Version => "1.0.0";
+    public string Version => Constants.AppVersion;
 
-    public string ProductName => "Peldelix - Smart School Bell";
+    public string ProductName => Constants.ProductName;
 
     public IReadOnlyList<AudioOutputDevice> Devices { get; private set; } = Array.Empty<AudioOutputDevice>();
 
@@ -68,14 +68,14 @@ public partial class SettingsViewModel : ObservableObject
 
     // ----- Audio -----
 
-    [ObservableProperty] private string outputDeviceId = "";
+    [ObservableProperty] private string outputDeviceId = Constants.DefaultOutputDeviceId;
 
-    [ObservableProperty] private int masterVolume = 80;
+    [ObservableProperty] private int masterVolume = Constants.DefaultBellVolume;
 
     // ----- Sync & Startup -----
 
     /// <summary>Selected sync interval in minutes, bound to the options list.</summary>
-    [ObservableProperty] private int syncIntervalMinutes = 5;
+    [ObservableProperty] private int syncIntervalMinutes = Constants.SyncIntervalMinutes;
 
     [ObservableProperty] private bool autoSyncOnStartup = true;
 
@@ -95,9 +95,9 @@ public partial class SettingsViewModel : ObservableObject
 
     // ----- Logging -----
 
-    [ObservableProperty] private string logLevel = "Information";
+    [ObservableProperty] private string logLevel = Constants.DefaultLogLevel;
 
-    [ObservableProperty] private int logRetentionDays = 30;
+    [ObservableProperty] private int logRetentionDays = Constants.DefaultLogRetentionDays;
 
     // ----- Updates -----
 
