@@ -178,7 +178,6 @@ public class ApiClient
     {
         using var response = await SendCoreAsync(method, path, body, headers: null, ct);
         // The response is disposed only after the success check; the body is never read.
-        _ = response;
     }
 
     /// <summary>

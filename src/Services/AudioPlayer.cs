@@ -210,9 +210,9 @@ public sealed class AudioPlayer : IAudioPlayer, IDisposable
     private float EffectiveVolume(int volume)
     {
         // The two levels multiply, for example tone 80 and master 50 give 0.8 × 0.5 = 0.4.
-        var combined = Math.Clamp(volume, 0, 100) / 100f;
-        var host = Math.Clamp(MasterVolume, 0, 100) / 100f;
-        return combined * host;
+        var tone = Math.Clamp(volume, 0, 100) / 100f;
+        var master = Math.Clamp(MasterVolume, 0, 100) / 100f;
+        return tone * master;
     }
 
     private void SetState(PlaybackState state, string? filePath, string? error = null)

@@ -279,10 +279,8 @@ public partial class MainShellViewModel : ObservableObject
 
         if (lastSyncUtc is not null)
         {
-            var utc = lastSyncUtc.Value;
-            var rel = Relative(utc);
             var detail = state == ConnectionState.Online ? "Cloud sync active" : "Offline — cached";
-            return ($"Last sync: {rel}", detail);
+            return ($"Last sync: {Relative(lastSyncUtc.Value)}", detail);
         }
 
         var waiting = state == ConnectionState.Online
